@@ -638,6 +638,7 @@ public class MenuController : MonoBehaviour
     {
         StopStandBy();
         friendsPanel.SetActive(true);
+        StartCoroutine(WaitForChallenge());
         if (FriendManager.instance.friends.Count > 0)
         {
             friendsPanel.SetActive(true);

@@ -5,10 +5,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using GameSparks.Core;
-using GameSparks.Api.Tables;
 using GameSparks.Api.Requests;
 using GameSparks.Api.Responses;
-using Extentions;
 using UnityEngine.SceneManagement;
 using Facebook.Unity;
 
@@ -1608,7 +1606,7 @@ public class GameLogic : MonoBehaviour {
 				selectedIndex = myTiles.IndexOf (found);
 				myTiles.Remove (found);
 				selectedTile = found;
-				ShowMessage ("opponent starts double", higherDouble.ToString());
+				ShowMessage ("you start", higherDouble.ToString());
 				tableTiles.Add (found);
 				valueFirst = valueLast = higherDouble;
 				status = GameStatus.IDLE;
@@ -2176,6 +2174,7 @@ public class GameLogic : MonoBehaviour {
 	}
 
 	public void OnNotifications() {
+		ChallengeManager.instance.OpenChallenges ();
 	}
 
 	public void OnExit() {

@@ -1,0 +1,6 @@
+public class UserAccount
+{
+    public bool error;
+    public string playerId;
+    public string displayName;
+}

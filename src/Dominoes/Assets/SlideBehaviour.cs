@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class SlideBehaviour : MonoBehaviour {
+	public void SlideOut () {
+		gameObject.SetActive (false);
+	}
+}
