@@ -22,28 +22,48 @@ public static class Program
         string line;
         while (!Runtime.QuitRequested && (line = Console.ReadLine()) != null)
         {
-            var before = Texts();
             string answer;
             try { answer = Run(line.Trim()); }
             catch (Exception e) { answer = "error: " + (e.InnerException ?? e).Message; }
             if (answer == "quit") break;
-            if (answer != null) Console.WriteLine(answer);
-            foreach (var text in Texts().Where(t => !before.TryGetValue(t.Key, out var old) || old != t.Value))
-                Console.WriteLine($"{text.Key}: {text.Value}");
+            if (answer.Length > 0) Console.WriteLine(answer);
         }
     }
 
-    /// <summary>Runs one command and the frames after it; returns what to print first.</summary>
+    static List<string> changes;
+    static Dictionary<string, string> shown;
+
+    /// <summary>Runs one command and the frames after it; returns its answer and every text change, in order.</summary>
     public static string Run(string line)
     {
-        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        changes = new List<string>();
+        shown = Texts();
+        var answer = Command(line.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        if (answer != null) changes.Insert(0, answer);
+        return string.Join(Environment.NewLine, changes);
+    }
+
+    static void Frame()
+    {
+        Runtime.Frame();
+        var now = Texts();
+        changes.AddRange(now.Where(t => !shown.TryGetValue(t.Key, out var old) || old != t.Value).Select(t => $"{t.Key}: {t.Value}"));
+        shown = now;
+    }
+
+    static void Frames(float seconds)
+    {
+        for (var i = 0; i < seconds / Runtime.FrameTime; i++) Frame();
+    }
+
+    static string Command(string[] words)
+    {
         if (words.Length == 0) return null;
-        string answer = null;
         switch (words[0])
         {
             case "look": return Look();
             case "quit": return "quit";
-            case "wait": Runtime.Frames(float.Parse(words[1])); return null;
+            case "wait": Frames(float.Parse(words[1])); return null;
             case "call":
                 var target = Runtime.All().SelectMany(go => new Component[] { go.GetComponent<MenuController>(), go.GetComponent<GameLogic>() })
                     .FirstOrDefault(c => c != null && c.GetType().GetMethod(words[1], Type.EmptyTypes) != null);
@@ -80,8 +100,8 @@ public static class Program
             default:
                 return "commands: look, call METHOD, press NAME, type NAME TEXT, toggle NAME on|off, tap TILE | tap X Z, drag TILE X Z, wait SECONDS, quit";
         }
-        Runtime.Frames(SecondsPerCommand);
-        return answer;
+        Frames(SecondsPerCommand);
+        return null;
     }
 
     static Vector3 Point(string x, string z) => new Vector3(float.Parse(x), 0, float.Parse(z));
@@ -89,7 +109,7 @@ public static class Program
     static void Mouse(Camera camera, Vector3 point, bool down, bool up)
     {
         Input.SetMouse(camera.WorldToScreenPoint(point), down, up);
-        Runtime.Frame();
+        Frame();
     }
 
     static GameObject Find(string name) => GameObject.Find(name);

@@ -27,7 +27,7 @@ public class GameTests
         var final = seen.Last(s => s != null && s.Contains("Final Score"));
         var scores = System.Text.RegularExpressions.Regex.Matches(final, @":\s*(\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToList();
         Assert.True(scores.Max() >= 50, final);
-        Assert.Contains("You don't have. Draw a tile.", seen);
+        Assert.Contains("messageText: You don't have. Draw a tile.", seen);
         Assert.Equal("MenuScene", Runtime.ActiveScene);
     }
 

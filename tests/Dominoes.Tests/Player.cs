@@ -60,28 +60,26 @@ public class Player
         var seen = new List<string>();
         for (var step = 0; step < maxSteps && Runtime.ActiveScene == "GameScene"; step++)
         {
-            seen.Add(Text("messageText"));
             if (Active("modalDialog"))
             {
                 seen.Add(Text("modalText"));
-                Run(Active("okButton") ? "press okButton" : "press yesButton");
+                seen.AddRange(Run(Active("okButton") ? "press okButton" : "press yesButton").Split('\n'));
                 continue;
             }
             var status = Get<GameStatus>("status");
             if (status == GameStatus.DRAWING || status == GameStatus.DRAWING_MORE)
             {
                 var free = Get<List<GameObject>>("tiles").FirstOrDefault(t => t.transform.position.x > -31);
-                Run(free == null ? "wait 1" : $"tap {free.transform.position.x} {free.transform.position.z}");
+                seen.AddRange(Run(free == null ? "wait 1" : $"tap {free.transform.position.x} {free.transform.position.z}").Split('\n'));
                 continue;
             }
-            if (Get<bool>("myTurn") && Get<bool>("canMove") && !Play()) Run("wait 1");
-            else if (!Get<bool>("myTurn")) Run("wait 1");
+            if (!Get<bool>("myTurn") || !Get<bool>("canMove") || !Play(seen)) seen.AddRange(Run("wait 1").Split('\n'));
         }
         return seen;
     }
 
     /// <summary>Drags a tile of mine that matches an end of the table to that end; false when none does.</summary>
-    public bool Play()
+    public bool Play(List<string> seen = null)
     {
         var table = Get<List<GameObject>>("tableTiles");
         int first = Get<int>("valueFirst"), last = Get<int>("valueLast");
@@ -91,7 +89,7 @@ public class Player
             var end = table.Count == 0 ? null : v.SideValue1 == first || v.SideValue2 == first ? table[0] : v.SideValue1 == last || v.SideValue2 == last ? table[table.Count - 1] : null;
             if (table.Count > 0 && end == null) continue;
             var at = end == null ? Vector3.zero : end.transform.position;
-            Run($"drag {tile.name} {at.x} {at.z}");
+            seen?.AddRange(Run($"drag {tile.name} {at.x} {at.z}").Split('\n'));
             return true;
         }
         return false;
