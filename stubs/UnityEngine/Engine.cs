@@ -12,16 +12,17 @@ namespace UnityEngine
     {
         string _name = "";
         internal bool destroyed;
+        bool Gone => destroyed || this is Component c && (c.gameObject == null || c.gameObject.destroyed);
 
         public virtual string name { get => _name; set => _name = value; }
 
         public static bool operator ==(Object a, Object b)
         {
-            bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
+            bool aNull = a is null || a.Gone, bNull = b is null || b.Gone;
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && Gone;
         public override int GetHashCode() => base.GetHashCode();
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
