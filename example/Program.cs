@@ -91,7 +91,7 @@ public static class Program
             case "drag":
                 var camera = Camera.main;
                 if (camera == null) return "no table here";
-                var from = words.Length == 3 && words[0] == "tap" ? Point(words[1], words[2]) : Find(words[1])?.transform.position;
+                var from = words.Length == 3 && words[0] == "tap" ? Point(words[1], words[2]) : Tile(words[1])?.transform.position;
                 if (from == null) return "no tile " + words[1];
                 Mouse(camera, from.Value, true, false);
                 if (words[0] == "drag") Mouse(camera, Point(words[2], words[3]), false, false);
@@ -114,6 +114,13 @@ public static class Program
 
     static GameObject Find(string name) => GameObject.Find(name);
 
+    static GameLogic Game => Runtime.All().Select(go => go.GetComponent<GameLogic>()).FirstOrDefault(g => g != null);
+
+    static List<GameObject> Tiles(string field) => (List<GameObject>)typeof(GameLogic).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game);
+
+    /// <summary>A tile by name: mine or the boneyard's first, as a name may also stand on a tile left over from an earlier round.</summary>
+    static GameObject Tile(string name) => Tiles("myTiles").Concat(Tiles("tiles")).FirstOrDefault(t => t.name == name) ?? Find(name);
+
     /// <summary>Every active text, by its object's name (a label by its owner's).</summary>
     public static Dictionary<string, string> Texts()
     {
@@ -133,10 +140,8 @@ public static class Program
     {
         var lines = new List<string> { "scene: " + Runtime.ActiveScene };
         foreach (var root in Runtime.All().Where(go => go.transform.parent == null)) Describe(root, 0, lines);
-        var game = Runtime.All().Select(go => go.GetComponent<GameLogic>()).FirstOrDefault(g => g != null);
-        if (game != null)
+        if (Game != null)
         {
-            List<GameObject> Tiles(string field) => (List<GameObject>)typeof(GameLogic).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
             string Show(GameObject t) => $"{t.name} [{t.GetComponent<TileBehaviour>().SideValue1}|{t.GetComponent<TileBehaviour>().SideValue2}] at {Place(t)}";
             lines.Add("my tiles: " + string.Join(", ", Tiles("myTiles").Select(Show)));
             lines.Add("table: " + string.Join(", ", Tiles("tableTiles").Select(Show)));

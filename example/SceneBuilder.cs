@@ -60,7 +60,9 @@ public static class SceneBuilder
             Object.DontDestroyOnLoad(managers);
             foreach (var type in new[] { typeof(AccountController), typeof(CoinManager), typeof(UserManager), typeof(DeviceManager), typeof(FacebookManager), typeof(GSPump) })
                 managers.AddComponent(type);
-            Wire(managers.AddComponent<ChallengeManager>(), managers.transform, new Dictionary<string, GameObject>());
+            var kept = new Dictionary<string, GameObject>();
+            Wire(managers.AddComponent<ChallengeManager>(), managers.transform, kept);
+            kept["notificationCircle"].AddComponent<Image>();
             managers.SetActive(true);
         }
         var root = new GameObject("MenuScene");
@@ -73,6 +75,7 @@ public static class SceneBuilder
         made["menuPanel"].AddComponent<SlideBehaviour>();
         made["spinner"].AddComponent<SpinnerBehaviour>();
         made["claimButton"].AddComponent<Animator>();
+        made["notificationCircle"].AddComponent<Image>();
         Group(made, "double6Draw", "double6Block", "double9Block");
         Group(made, "score50", "score100", "score150", "score2of3", "score3of5", "score4of7");
         Wire(root.AddComponent<FriendManager>(), made["friendsPanel"].transform, made);

@@ -18,8 +18,8 @@ namespace GameSparks.Core
         /// <summary>False when the store file cannot be used: the server cannot be reached.</summary>
         public static bool Available => Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(StorePath)));
 
-        /// <summary>The signed-in player of this host's session, null when signed out.</summary>
-        public static string PlayerId { get; internal set; }
+        /// <summary>The signed-in player of this host's session, null when signed out; a test may act as another device with it.</summary>
+        public static string PlayerId { get; set; }
 
         /// <summary>Messages sent to the session's player.</summary>
         public static event Action<GSMessage> MessageReceived;

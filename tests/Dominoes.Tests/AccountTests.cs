@@ -4,16 +4,6 @@ using Xunit;
 
 public class AccountTests
 {
-    static void Register(Player player, string email, string password, string name)
-    {
-        player.Run("press loginWithEmailButton");
-        player.Run("call OnOpenRegisterWithEmail");
-        player.Run("type emailRegisterInput " + email);
-        player.Run("type passwordRegisterInput " + password);
-        player.Run("type registerDisplayNameInput " + name);
-        player.Run("call OnRegister");
-    }
-
     [Fact]
     public void GuestLoginShowsTheNameAndTheNextStartLogsInByItself()
     {
@@ -33,7 +23,7 @@ public class AccountTests
     public void RegisterSignOutAndLogInAgainWithEmailButNotWithAWrongPassword()
     {
         var player = new Player();
-        Register(player, "bo@x.org", "pw1", "Bo");
+        player.Register("bo@x.org", "pw1", "Bo");
         Assert.Equal("Bo", Player.Text("userStatusButton"));
         player.Run("call OnMenuClick");
         player.Run("call OnSignOut");
@@ -55,10 +45,10 @@ public class AccountTests
     public void AnotherDeviceGetsTheAccountsCoinsAndCannotRegisterItsEmailAgain()
     {
         var player = new Player();
-        Register(player, "bo@x.org", "pw1", "Bo");
+        player.Register("bo@x.org", "pw1", "Bo");
         player.Device("b");
         player.Restart();
-        Register(player, "bo@x.org", "pw2", "Other");
+        player.Register("bo@x.org", "pw2", "Other");
         Assert.Equal("Offline", Player.Text("userStatusButton"));
         player.Run("press userStatusButton");
         player.Run("press loginWithEmailButton");

@@ -43,6 +43,16 @@ public class Player
 
     public string Run(string command) => Program.Run(command);
 
+    public void Register(string email, string password, string name)
+    {
+        Run("press loginWithEmailButton");
+        Run("call OnOpenRegisterWithEmail");
+        Run("type emailRegisterInput " + email);
+        Run("type passwordRegisterInput " + password);
+        Run("type registerDisplayNameInput " + name);
+        Run("call OnRegister");
+    }
+
     public static string Text(string name) => Program.Texts().TryGetValue(name, out var text) ? text : null;
 
     public static bool Active(string name) => GameObject.Find(name) != null;

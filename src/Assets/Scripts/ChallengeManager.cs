@@ -97,7 +97,7 @@ public class ChallengeManager : MonoBehaviour
                     }
                 }
             }
-            UIRow.AddButton(UIRow.Add(challengesPanel.transform, "close", string.Empty), "closeChallenges", "Cancel",
+            UIRow.AddButton(challengesPanel, "closeChallenges", "Cancel",
                 () => challengesPanel.SetActive(false));
             challengesPanel.SetActive(true);
         });
