@@ -28,8 +28,16 @@ public class OtherDevice
         return data;
     }
 
-    public List<JsonObject> Messages(string type) =>
-        Send("Poll")["messages"].AsArray().Where(m => (string)m["type"] == type).Select(m => m["data"].AsObject()).ToList();
+    readonly List<JsonNode> inbox = new List<JsonNode>();
+
+    /// <summary>The messages of one type received so far, taken from the inbox.</summary>
+    public List<JsonObject> Messages(string type)
+    {
+        inbox.AddRange(Send("Poll")["messages"].AsArray().Select(m => m.DeepClone()));
+        var taken = inbox.Where(m => (string)m["type"] == type).ToList();
+        inbox.RemoveAll(taken.Contains);
+        return taken.Select(m => m["data"].AsObject()).ToList();
+    }
 
     public string Challenge(string opponentId, int maxScore = 50, int bid = 5) => (string)Send("CreateChallenge", ("opponentId", opponentId),
         ("maxDouble", 6), ("maxScore", maxScore), ("gameMode", 0), ("scoreMode", 1), ("bid", bid), ("quick", false))["challengeId"];
