@@ -183,12 +183,22 @@ public class MatchTests
         return (player, alma);
     }
 
-    [Fact]
-    public void AMatchOnMyTurnOpensFromTheListAndWinningItTakesTheBid()
+    [Theory]
+    [InlineData("OnNotificationsClick")]
+    [InlineData("OnNotifications")]
+    public void AMatchOnMyTurnOpensFromTheListInTheMenuOrInAnotherGameAndWinningItTakesTheBid(string notifications)
     {
         var (player, alma) = OneTileFromWinning();
         Assert.True(Player.Active("notificationCircle"));
-        player.Run("call OnNotificationsClick");
+        if (notifications == "OnNotifications")
+        {
+            alma.Challenge(AccountController.Instance.uuId);
+            player.Run("wait 1");
+            player.Run("call OnNotificationsClick");
+            player.Run("press accept_Alma");
+            Assert.Equal("Waiting for opponent to start game.", Player.Text("messageText"));
+        }
+        player.Run("call " + notifications);
         Assert.Equal("Your Turn! Alma", Player.Text("turn_Alma"));
         player.Run("press play_Alma");
         Assert.Equal("40", Player.Text("myScoreText"));
