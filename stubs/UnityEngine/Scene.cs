@@ -53,7 +53,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public float distance;
     }
 
     public static class Physics
@@ -81,7 +80,7 @@ namespace UnityEngine
                 if (inside && near <= far && far >= 0 && Math.Max(near, 0) < best)
                 {
                     best = Math.Max(near, 0);
-                    hit = new RaycastHit { collider = box, distance = best };
+                    hit = new RaycastHit { collider = box };
                 }
             }
             return hit.collider != null;

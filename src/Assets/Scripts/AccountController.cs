@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json.Nodes;
 using GameSparks.Api.Requests;
 using GameSparks.Core;
 using UnityEngine;
