@@ -132,20 +132,34 @@ public class ChallengeManager : MonoBehaviour
                 return;
             }
 
-            GameGlobal.NumberOfPlayers = 2;
-            GameGlobal.MaxDouble = (int)challenge["maxDouble"];
-            GameGlobal.MaxScore = (int)challenge["maxScore"];
-            GameGlobal.ScoreMode = (GameGlobal.ScoreModes)(int)challenge["scoreMode"];
-            GameGlobal.GameMode = (GameGlobal.GameModes)(int)challenge["gameMode"];
-            GameGlobal.BidAmount = (int)challenge["bid"];
-            GameGlobal.GameType = (bool)challenge["quick"] ? GameGlobal.GameTypes.QUICK : GameGlobal.GameTypes.NORMAL;
-            GameGlobal.IsLoadGame = false;
+            UseOptions(challenge);
             Created((string)challenge["challengeId"], ChallengeStatus.ISSUED, Opponent(challenge));
             if ((bool)challenge["quick"])
                 quickChallengeCreated = true;
             else
                 SceneManager.LoadScene("GameScene");
         });
+    }
+
+    // the game plays with the challenge's options
+    private static void UseOptions(JsonObject challenge)
+    {
+        GameGlobal.NumberOfPlayers = 2;
+        GameGlobal.MaxDouble = (int)challenge["maxDouble"];
+        GameGlobal.MaxScore = (int)challenge["maxScore"];
+        GameGlobal.ScoreMode = (GameGlobal.ScoreModes)(int)challenge["scoreMode"];
+        GameGlobal.GameMode = (GameGlobal.GameModes)(int)challenge["gameMode"];
+        GameGlobal.BidAmount = (int)challenge["bid"];
+        GameGlobal.GameType = (bool)challenge["quick"] ? GameGlobal.GameTypes.QUICK : GameGlobal.GameTypes.NORMAL;
+        GameGlobal.IsLoadGame = false;
+    }
+
+    // challenges the opponent with the options in GameGlobal
+    public void CreateChallenge(string opponentId, bool quick, Action<GSResponse> callback)
+    {
+        new GSRequest("CreateChallenge").Set("opponentId", opponentId).Set("maxDouble", GameGlobal.MaxDouble)
+            .Set("maxScore", GameGlobal.MaxScore).Set("gameMode", (int)GameGlobal.GameMode).Set("scoreMode", (int)GameGlobal.ScoreMode)
+            .Set("bid", GameGlobal.BidAmount).Set("quick", quick).Send(callback);
     }
 
     private void Reject(JsonObject challenge)
@@ -166,13 +180,7 @@ public class ChallengeManager : MonoBehaviour
             return;
         }
 
-        GameGlobal.NumberOfPlayers = 2;
-        GameGlobal.MaxDouble = gameData.maxValue;
-        GameGlobal.MaxScore = gameData.gameMaxScore;
-        GameGlobal.BidAmount = (int)challenge["bid"];
-        GameGlobal.GameMode = (GameGlobal.GameModes)(int)challenge["gameMode"];
-        GameGlobal.ScoreMode = (GameGlobal.ScoreModes)(int)challenge["scoreMode"];
-        GameGlobal.IsLoadGame = false;
+        UseOptions(challenge);
         CurrentChallengeId = id;
         CurrentOpponent = opponent;
         CurrentStatus = ChallengeStatus.TURNTAKEN;
@@ -235,19 +243,17 @@ public class ChallengeManager : MonoBehaviour
             return;
         }
 
-        new GSRequest("CreateChallenge").Set("opponentId", opponentId).Set("maxDouble", GameGlobal.MaxDouble)
-            .Set("maxScore", GameGlobal.MaxScore).Set("gameMode", (int)GameGlobal.GameMode).Set("scoreMode", (int)GameGlobal.ScoreMode)
-            .Set("bid", GameGlobal.BidAmount).Set("quick", true).Send(response =>
+        CreateChallenge(opponentId, true, response =>
+        {
+            if (response.HasErrors)
             {
-                if (response.HasErrors)
-                {
-                    quickChallengeCancel = true;
-                    return;
-                }
+                quickChallengeCancel = true;
+                return;
+            }
 
-                Created((string)response.Data["challengeId"], ChallengeStatus.QUICKCREATED, new User { UserId = opponentId, DisplayName = displayName });
-                quickChallengeCreated = true;
-            });
+            Created((string)response.Data["challengeId"], ChallengeStatus.QUICKCREATED, new User { UserId = opponentId, DisplayName = displayName });
+            quickChallengeCreated = true;
+        });
     }
 
     private void OnMessage(GSMessage message)

@@ -53,23 +53,21 @@ public class FriendManager : MonoBehaviour
     // challenges the friend with the options chosen in the menu
     private void Challenge(User friend)
     {
-        new GSRequest("CreateChallenge").Set("opponentId", friend.UserId).Set("maxDouble", GameGlobal.MaxDouble)
-            .Set("maxScore", GameGlobal.MaxScore).Set("gameMode", (int)GameGlobal.GameMode).Set("scoreMode", (int)GameGlobal.ScoreMode)
-            .Set("bid", GameGlobal.BidAmount).Set("quick", false).Send(response =>
+        ChallengeManager.instance.CreateChallenge(friend.UserId, false, response =>
+        {
+            if (response.HasErrors)
             {
-                if (response.HasErrors)
-                {
-                    CancelReason = response.Error == "has no coins"
-                        ? friend.DisplayName + " " + LanguageManager.Instance.GetString("has no coins")
-                        : response.Error;
-                    InviteCancelled = true;
-                    return;
-                }
+                CancelReason = response.Error == "has no coins"
+                    ? friend.DisplayName + " " + LanguageManager.Instance.GetString("has no coins")
+                    : response.Error;
+                InviteCancelled = true;
+                return;
+            }
 
-                GameGlobal.GameType = GameGlobal.GameTypes.NORMAL;
-                ChallengeManager.instance.Created((string)response.Data["challengeId"], ChallengeStatus.CREATED, friend);
-                ChallengeCreated = true;
-            });
+            GameGlobal.GameType = GameGlobal.GameTypes.NORMAL;
+            ChallengeManager.instance.Created((string)response.Data["challengeId"], ChallengeStatus.CREATED, friend);
+            ChallengeCreated = true;
+        });
     }
 
     public void FindFriend(string email, Action<string, string> callback)
