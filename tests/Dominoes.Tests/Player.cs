@@ -24,6 +24,7 @@ public class Player
         Environment.SetEnvironmentVariable("DOMINOES_SEED", seed.ToString());
         Environment.SetEnvironmentVariable("DOMINOES_FACEBOOK_USER", null);
         Environment.SetEnvironmentVariable("DOMINOES_ADS_FAIL", null);
+        Environment.SetEnvironmentVariable("LC_ALL", null);
         Environment.SetEnvironmentVariable("LANG", lang);
         typeof(LanguageManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Restart();
