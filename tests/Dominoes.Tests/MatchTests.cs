@@ -105,6 +105,19 @@ public class MatchTests
     }
 
     [Fact]
+    public void AnInvitationDuringAMatchLightsTheGameScenesCircle()
+    {
+        var (player, _, _) = AlmaChallengesBea();
+        var cleo = new OtherDevice("c@x.org", "Cleo");
+        cleo.Challenge(AccountController.Instance.uuId);
+        player.Run("wait 1");
+        Assert.Equal("GameScene", Runtime.ActiveScene);
+        Assert.True(Player.Active("notificationCircle"));
+        player.Run("call OnNotifications");
+        Assert.StartsWith("Cleo has invited you", Player.Text("invite_Cleo"));
+    }
+
+    [Fact]
     public void LeavingARunningMatchLosesTheBidToTheOpponent()
     {
         var (player, bea, id) = AlmaChallengesBea();

@@ -123,6 +123,7 @@ public class GameLogic : MonoBehaviour {
 		ChallengeManager.instance.RegisterDecline (ChallengeDeclineCallback);
 		ChallengeManager.instance.RegisterRollbackTurn (RollbackTurn);
 		ChallengeManager.instance.RegisterPlayStart (PlayStart);
+		ChallengeManager.instance.notificationCircle = notificationCircle;
 		if (!isPlayingWithCPU) {
 			challengeId = ChallengeManager.instance.CurrentChallengeId;
 			if (ChallengeManager.instance.CurrentStatus == ChallengeStatus.QUICKCREATED)
