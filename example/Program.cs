@@ -164,7 +164,7 @@ public static class Program
         else if (go.GetComponent<InputField>() is InputField input) line = $"{go.name} = \"{input.text}\"";
         else if (go.GetComponent<Text>() is Text text) line = text.text.Length > 0 ? $"{go.name}: {text.text.Replace("\r\n", " / ").Replace("\n", " / ")}" : null;
         else if (go.GetComponent<Image>() is Image image) line = $"{go.name} ({image.color})";
-        else if (go.transform.childCount > 0 && go.transform.parent != null) line = go.name + ":";
+        else if (go.transform.parent != null && go.GetComponent<Camera>() == null && go.GetComponent<ToggleGroup>() == null) line = go.name + ":";
         if (line != null) lines.Add(indent + line);
         if (go.GetComponent<Button>() != null || go.GetComponent<Toggle>() != null) return;
         for (var i = 0; i < go.transform.childCount; i++) Describe(go.transform.GetChild(i).gameObject, depth + (line != null ? 1 : 0), lines);

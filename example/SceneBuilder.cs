@@ -45,6 +45,14 @@ public static class SceneBuilder
 
     static readonly string[] startActive = { "tileHighlight", "friendsList" };
 
+    // the labels each how-to-play step shows, by their dictionary keys
+    static readonly Dictionary<string, string[]> stepLabels = new Dictionary<string, string[]>
+    {
+        ["step1Panel"] = new[] { "GameScreenTip", "MenuTip", "ScoreTip", "ToWinTip", "StatusTip", "CameraTip" },
+        ["step2Panel"] = new[] { "Reordering Tiles", "ReorderTip" },
+        ["step3Panel"] = new[] { "Game Rules", "RulesTip" },
+    };
+
     public static void Build(string scene)
     {
         if (scene == "MenuScene") BuildMenu();
@@ -76,6 +84,8 @@ public static class SceneBuilder
         made["spinner"].AddComponent<SpinnerBehaviour>();
         made["claimButton"].AddComponent<Animator>();
         made["notificationCircle"].AddComponent<Image>();
+        foreach (var step in stepLabels)
+            foreach (var key in step.Value) Label(made[step.Key], key, key);
         Group(made, "double6Draw", "double6Block", "double9Block");
         Group(made, "score50", "score100", "score150", "score2of3", "score3of5", "score4of7");
         Wire(root.AddComponent<FriendManager>(), made["friendsPanel"].transform, made);
@@ -147,9 +157,9 @@ public static class SceneBuilder
     }
 
     /// <summary>A Text child, translated by a LangBehaviour when the dictionaries hold its key.</summary>
-    static void Label(GameObject owner, string key)
+    static void Label(GameObject owner, string key, string name = "Text")
     {
-        var label = new GameObject("Text");
+        var label = new GameObject(name);
         label.transform.parent = owner.transform;
         label.AddComponent<Text>().text = key;
         if (LanguageManager.enlang.ContainsKey(key)) label.AddComponent<LangBehaviour>();

@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using Xunit;
 
@@ -69,6 +70,7 @@ public class MenuTests
         player.Run("call OnNextClick");
         player.Run("call OnNextClick");
         Assert.True(Player.Active("step3Panel") && !Player.Active("step2Panel"));
+        Assert.Contains("step3Panel:" + Environment.NewLine + "    Game Rules: Game Rules", Program.Look());
         player.Run("call OnPreviousClick");
         Assert.True(Player.Active("step2Panel"));
         player.Run("call OnNextClick");
