@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using GameSparks.Core;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -28,6 +29,7 @@ public static class Program
             if (answer == "quit") break;
             if (answer.Length > 0) Console.WriteLine(answer);
         }
+        GS.Disconnect();
     }
 
     static List<string> changes;

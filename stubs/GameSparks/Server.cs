@@ -92,6 +92,7 @@ namespace GameSparks.Core
                     var user = token.Substring(3);
                     return SignIn(store, store.players.FirstOrDefault(p => p.facebookId == user) ?? New(store, p => p.facebookId = user), user);
                 case "EndSession":
+                    store.searches.RemoveAll(s => s.player == me.id);
                     GS.PlayerId = null;
                     return Ok();
                 case "RegisterDevice":

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using GameSparks.Api.Requests;
@@ -56,6 +58,16 @@ public class QuickMatchTests
         bea.Send("FindMatch");
         player.Run("wait 1");
         Assert.Equal("MenuScene", Runtime.ActiveScene);
+        Assert.Empty(bea.Messages("MatchFound"));
+    }
+
+    [Fact]
+    public void AHostThatEndsWhileSearchingTakesItsSearchWithIt()
+    {
+        var (_, bea) = Searching();
+        Console.SetIn(new StringReader("call OnQuickMatchClick"));
+        Program.Main();
+        bea.Send("FindMatch");
         Assert.Empty(bea.Messages("MatchFound"));
     }
 
