@@ -27,7 +27,10 @@ namespace GameSparks.Core
         internal static void Deliver(GSMessage message) => MessageReceived?.Invoke(message);
 
         /// <summary>Closes the session when the host ends, as a closed connection does: the player's search goes with it.</summary>
-        public static void Disconnect() => new GSRequest("EndSession").Send(null);
+        public static void Disconnect()
+        {
+            if (PlayerId != null) new GSRequest("EndSession").Send(null);
+        }
     }
 
     /// <summary>Put on an object kept across scenes: asks the server for the player's messages every few frames.</summary>
