@@ -105,6 +105,27 @@ public class MatchTests
     }
 
     [Fact]
+    public void AnotherChallengeDeclinedOrCompletedLeavesTheOpenMatchAlone()
+    {
+        var (player, bea, id) = AlmaChallengesBea();
+        var cleo = new OtherDevice("c@x.org", "Cleo");
+        string sent = null;
+        ChallengeManager.instance.CreateChallenge(cleo.Id, false, response => sent = (string)response.Data["challengeId"]);
+        cleo.Send("DeclineChallenge", ("challengeId", sent));
+        player.Run("wait 1");
+        Assert.False(Player.Active("modalDialog"));
+        var other = cleo.Challenge(AccountController.Instance.uuId);
+        new GSRequest("AcceptChallenge").Set("challengeId", other).Send(null);
+        cleo.Send("EndChallenge", ("challengeId", other), ("winnerId", AccountController.Instance.uuId),
+            ("data", JsonNode.Parse(JsonUtility.ToJson(new SerializableGameData { status = GameStatus.CANCEL }))));
+        player.Run("wait 1");
+        Assert.False(Player.Active("modalDialog"));
+        Assert.Equal("Waiting for opponent to join the table.", Player.Text("messageText"));
+        Deal(player, bea, id);
+        Assert.Equal(7, Player.Get<List<GameObject>>("myTiles").Count);
+    }
+
+    [Fact]
     public void AnInvitationDuringAMatchLightsTheGameScenesCircle()
     {
         var (player, _, _) = AlmaChallengesBea();

@@ -699,6 +699,9 @@ public class GameLogic : MonoBehaviour {
 	}
 
 	void ChallengeDeclineCallback (string challengeInstanceId) {
+		if (challengeId != challengeInstanceId) {
+			return;
+		}
 		nextMyTurn = false;
 		ShowDialogBox ("opponent declined", delegate {
 			modalDialog.SetActive(false);
@@ -1051,7 +1054,7 @@ public class GameLogic : MonoBehaviour {
 
 	void CompleteChallengeCallback(string challengeInstanceId, SerializableGameData sg) {
 		//if game is over the CLOSE button is already pressed
-		if (!completeSent) {
+		if (!completeSent && challengeId == challengeInstanceId) {
 			gameOver = true;
 			SetGameData (sg);
 			if (sg.status == GameStatus.CANCEL) {
