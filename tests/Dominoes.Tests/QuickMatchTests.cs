@@ -62,6 +62,20 @@ public class QuickMatchTests
     }
 
     [Fact]
+    public void AMatchFoundAfterTheMenuHasGoneStartsNoChallenge()
+    {
+        var (player, bea) = Searching();
+        player.Run("call OnQuickMatchClick");
+        player.Run("call OnPracticeClick");
+        player.Run("call OnPlayClick");
+        bea.Send("FindMatch");
+        player.Run("wait 1");
+        Assert.Single(bea.Messages("MatchFound"));
+        Assert.Empty(bea.Messages("ChallengeIssued"));
+        Assert.Equal(1, GameGlobal.NumberOfPlayers);
+    }
+
+    [Fact]
     public void AHostThatEndsWhileSearchingTakesItsSearchWithIt()
     {
         var (_, bea) = Searching();

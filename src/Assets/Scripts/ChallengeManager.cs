@@ -299,11 +299,11 @@ public class ChallengeManager : MonoBehaviour
                 break;
             case "MatchFound":
                 quickMatchCreator = (bool)message.Data["creator"];
-                if (matchFound != null)
+                if (Live(matchFound))
                     matchFound((string)message.Data["matchId"], (string)message.Data["opponentId"]);
                 break;
             case "MatchNotFound":
-                if (matchNotFound != null)
+                if (Live(matchNotFound))
                     matchNotFound();
                 break;
         }
