@@ -19,7 +19,7 @@ namespace GameSparks.Core
 
         class Player
         {
-            public string id, deviceId, email, password, facebookId, displayName;
+            public string id, deviceId, email, password, facebookId, displayName, token;
             public int coins = StartCoins;
             public List<string> friends = new List<string>(), devices = new List<string>();
         }
@@ -82,7 +82,7 @@ namespace GameSparks.Core
                     return SignIn(store, store.players.FirstOrDefault(p => p.deviceId == Arg("deviceId")) ?? New(store, p => p.deviceId = Arg("deviceId")), Arg("displayName"));
                 case "EmailLogin":
                     var account = store.players.FirstOrDefault(p => p.email == Arg("email"));
-                    return account == null || account.password != Arg("password") ? Fail("unrecognised") : SignIn(store, account, null);
+                    return account == null || account.password != Arg("password") && account.token != Arg("password") ? Fail("unrecognised") : SignIn(store, account, null);
                 case "Register":
                     if (string.IsNullOrEmpty(Arg("email")) || store.players.Any(p => p.email == Arg("email"))) return Fail("taken");
                     return SignIn(store, New(store, p => { p.email = Arg("email"); p.password = Arg("password"); }), Arg("displayName"));
@@ -201,7 +201,8 @@ namespace GameSparks.Core
         {
             if (!string.IsNullOrEmpty(displayName)) player.displayName = displayName;
             GS.PlayerId = player.id;
-            return Ok(new JsonObject { ["playerId"] = player.id, ["displayName"] = player.displayName, ["coins"] = player.coins, ["facebookId"] = player.facebookId });
+            player.token ??= Guid.NewGuid().ToString("N");
+            return Ok(new JsonObject { ["playerId"] = player.id, ["authToken"] = player.token, ["displayName"] = player.displayName, ["coins"] = player.coins, ["facebookId"] = player.facebookId });
         }
 
         static GSResponse CreateChallenge(Store store, Player me, JsonObject data)

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -24,6 +25,9 @@ public class AccountTests
     {
         var player = new Player();
         player.Register("bo@x.org", "pw1", "Bo");
+        Assert.Equal("Bo", Player.Text("userStatusButton"));
+        Assert.DoesNotContain("pw1", File.ReadAllText(Path.Combine(player.Folder, "a.json")));
+        player.Restart();
         Assert.Equal("Bo", Player.Text("userStatusButton"));
         player.Run("call OnMenuClick");
         player.Run("call OnSignOut");

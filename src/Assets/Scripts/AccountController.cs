@@ -27,7 +27,8 @@ public class AccountController : MonoBehaviour
         Instance = this;
         UserId = PlayerPrefs.GetString("UserId", string.Empty);
         UserName = PlayerPrefs.GetString("UserName", string.Empty);
-        Password = PlayerPrefs.GetString("Password", string.Empty);
+        // the device keeps the server's sign-in token in place of the password
+        Password = PlayerPrefs.GetString("AuthToken", string.Empty);
     }
 
     public void LoginAsGuest(string displayName, Action<UserAccount> callback)
@@ -75,7 +76,7 @@ public class AccountController : MonoBehaviour
             UserType = type;
             PlayerPrefs.SetString("UserId", UserId);
             PlayerPrefs.SetString("UserName", UserName);
-            PlayerPrefs.SetString("Password", Password);
+            PlayerPrefs.SetString("AuthToken", (string)response.Data["authToken"]);
             CoinManager.Instance.Coins = (int)response.Data["coins"];
             callback(new UserAccount { playerId = uuId, displayName = UserName });
         });
