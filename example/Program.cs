@@ -95,9 +95,10 @@ public static class Program
                 if (camera == null) return "no table here";
                 var from = words.Length == 3 && words[0] == "tap" ? Point(words[1], words[2]) : Tile(words[1])?.transform.position;
                 if (from == null) return "no tile " + words[1];
+                var to = words[0] == "drag" ? Point(words[2], words[3]) : from.Value;
                 Mouse(camera, from.Value, true, false);
-                if (words[0] == "drag") Mouse(camera, Point(words[2], words[3]), false, false);
-                Mouse(camera, words[0] == "drag" ? Point(words[2], words[3]) : from.Value, false, true);
+                if (words[0] == "drag") Mouse(camera, to, false, false);
+                Mouse(camera, to, false, true);
                 break;
             default:
                 return "commands: look, call METHOD, press NAME, type NAME TEXT, toggle NAME on|off, tap TILE | tap X Z, drag TILE X Z, wait SECONDS, quit";

@@ -36,6 +36,8 @@ public class TableTests
         player.Run($"drag {moved.name} {moved.transform.position.x} -18");
         Assert.Equal((values.Item2, values.Item1), (Player.Values(moved).SideValue1, Player.Values(moved).SideValue2));
         Assert.Contains(moved, Mine);
+        Assert.Throws<System.FormatException>(() => player.Run($"drag {moved.name} x -13"));
+        Assert.False(Player.Get<bool>("isDragging"));
     }
 
     [Fact]
