@@ -387,7 +387,8 @@ public class MenuController : MonoBehaviour
         yield return new WaitForEndOfFrame();
 
         if (seconds > 0 && IsStandBy)
-            yield return new WaitForSeconds(seconds);
+            for (var waited = 0f; IsStandBy && waited < seconds; waited += .1f)
+                yield return new WaitForSeconds(.1f);
         else
         {
             while (IsStandBy)
@@ -981,7 +982,7 @@ public class MenuController : MonoBehaviour
                 return;
             }
 
-            StartStandBy("please wait", 3);
+            StartCoroutine(StartStandBy("please wait", 3));
             StartCoroutine(LoadingFriends());
         }
         else
