@@ -168,6 +168,7 @@ public class MenuController : MonoBehaviour
 
                 if (afterLoginCallback != null)
                     afterLoginCallback();
+                afterLoginCallback = null;
             }
         }
         else
