@@ -684,7 +684,7 @@ public class GameLogic : MonoBehaviour {
 						status = GameStatus.PLAYING;
 						myTurn = true;
 					} else {
-						ShowMessage ("opponent passes", Color.yellow, valueFirst.ToString(), valueLast.ToString());
+						ShowMessage ("opponent passes", Color.yellow, sg.valueFirst.ToString(), sg.valueLast.ToString());
 						status = GameStatus.IDLE;
 						nextStatus = GameStatus.PLAYING;
 						nextMyTurn = myTurn = true;
@@ -994,7 +994,7 @@ public class GameLogic : MonoBehaviour {
 		//For optimization, this will only wait for existing Rigidbody Components that are on objects
 		Rigidbody[] allrb = FindObjectsOfType (typeof(Rigidbody)) as Rigidbody[];
 		foreach (Rigidbody rb in allrb) {
-			if (rb != null && !rb.IsSleeping ()) { //Rigidbody is not sleeping = Moving
+			while (rb != null && !rb.IsSleeping ()) { //Rigidbody is not sleeping = Moving
 				yield return null;
 			}
 		}
@@ -1546,7 +1546,7 @@ public class GameLogic : MonoBehaviour {
 		int valueTotal = -1;
 		foreach (GameObject obj in tileList) {
 			TileBehaviour tb = obj.GetComponent<TileBehaviour> ();
-			if (tb.SideValue1 == tb.SideValue2 && tb.SideValue1 > valueTotal) {
+			if (tb.SideValue1 == tb.SideValue2) {
 				int countVal = CountTilesWithValue (tileList, tb.SideValue1);
 				if (countVal > valueTotal) {
 					valueTotal = countVal;
@@ -1855,7 +1855,7 @@ public class GameLogic : MonoBehaviour {
 					tableTiles.Add (found);
 					opponentTiles.Remove (found);
 					movingTile = found;
-					ShowMessage ("CPU Playing " + (tile.SideValue1 > tile.SideValue2 ? tile.SideValue2 + "-" + tile.SideValue1 : tile.SideValue1 + "-" + tile.SideValue2));
+					ShowMessage ("cpu playing", tile.SideValue1 > tile.SideValue2 ? tile.SideValue2 + "-" + tile.SideValue1 : tile.SideValue1 + "-" + tile.SideValue2);
 					played = true;
 				}
 			}
