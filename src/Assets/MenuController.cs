@@ -910,7 +910,7 @@ public class MenuController : MonoBehaviour
         quickMatchStarted = false;
         
         var c = opponentAvatarIcon.color;
-        
+        c.a = 0.5f;
         opponentAvatarIcon.color = c;
 
         ChallengeManager.instance.RegisterMatch(OnMatchFound, OnMatchNotFound);
