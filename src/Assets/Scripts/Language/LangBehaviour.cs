@@ -13,7 +13,7 @@ public class LangBehaviour : MonoBehaviour {
 		{
 			string key = transform.parent.name;
 			string translated = LanguageManager.Instance.GetButtonString(key);
-			if(translated != string.Empty) {
+			if(translated != string.Empty && txt != null) {
 				txt.text = translated;	
 			}
 		}
