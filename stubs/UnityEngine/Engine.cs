@@ -37,6 +37,7 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go) go.DestroyTree();
+            else obj.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object obj) => ((GameObject)obj).keep = true;

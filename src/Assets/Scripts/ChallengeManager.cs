@@ -36,6 +36,13 @@ public class ChallengeManager : MonoBehaviour
 
     private void Awake()
     {
+        // the scene is loaded again: the manager kept from the first load stays the only one
+        if (instance != null)
+        {
+            Destroy(this);
+            return;
+        }
+
         instance = this;
         DontDestroyOnLoad(gameObject);
         GS.MessageReceived += OnMessage;
@@ -164,8 +171,11 @@ public class ChallengeManager : MonoBehaviour
 
     private void Reject(JsonObject challenge)
     {
-        new GSRequest("DeclineChallenge").Set("challengeId", (string)challenge["challengeId"]).Send(response => OpenChallenges());
-        ShowNotification();
+        new GSRequest("DeclineChallenge").Set("challengeId", (string)challenge["challengeId"]).Send(response =>
+        {
+            OpenChallenges();
+            ShowNotification();
+        });
     }
 
     private void Play(JsonObject challenge)
