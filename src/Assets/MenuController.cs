@@ -825,11 +825,11 @@ public class MenuController : MonoBehaviour
         opponentAvatarIcon.color = c;
 
         GameGlobal.NumberOfPlayers = 2;
-        GameGlobal.MaxScore = 2;
+        GameGlobal.MaxScore = _quickMatchMaxScore;
         GameGlobal.MaxDouble = 6;
         GameGlobal.GameMode = GameGlobal.GameModes.DRAW;
         GameGlobal.IsLoadGame = false;
-        GameGlobal.BidAmount = 5;
+        GameGlobal.BidAmount = _quickMatchEntry;
         GameGlobal.GameType = GameGlobal.GameTypes.QUICK;
         GameGlobal.ScoreMode = GameGlobal.ScoreModes.ROUND;
 
@@ -891,7 +891,7 @@ public class MenuController : MonoBehaviour
 
     private void ShowQuickMatch()
     {
-        if (CoinManager.Instance.Coins < 5)
+        if (CoinManager.Instance.Coins < _quickMatchEntry)
         {
             StartCoroutine(StartStandBy("insufficient coins buy", 4));
             return;
@@ -915,12 +915,12 @@ public class MenuController : MonoBehaviour
 
         ChallengeManager.instance.RegisterMatch(OnMatchFound, OnMatchNotFound);
 
-        GameGlobal.BidAmount = 5;
+        GameGlobal.BidAmount = _quickMatchEntry;
         GameGlobal.GameMode = GameGlobal.GameModes.DRAW;
         GameGlobal.GameType = GameGlobal.GameTypes.QUICK;
         GameGlobal.ScoreMode = GameGlobal.ScoreModes.ROUND;
         GameGlobal.MaxDouble = 6;
-        GameGlobal.MaxScore = 2;
+        GameGlobal.MaxScore = _quickMatchMaxScore;
         GameGlobal.NumberOfPlayers = 2;
         ChallengeManager.instance.CreateFindQuickMatch(OnQuickMatchChallenge);
     }
