@@ -523,31 +523,31 @@ public class MenuController : MonoBehaviour
 
     private void SetScoreToWin(bool isMultiplayer)
     {
-        var sc1 = score50.GetComponentInChildren<Text>();
-        var sc2 = score100.GetComponentInChildren<Text>();
-        var sc3 = score150.GetComponentInChildren<Text>();
+        var score50Text = score50.GetComponentInChildren<Text>();
+        var score100Text = score100.GetComponentInChildren<Text>();
+        var score150Text = score150.GetComponentInChildren<Text>();
 
-        var sc4 = score2of3.GetComponentInChildren<Text>();
-        var sc5 = score3of5.GetComponentInChildren<Text>();
-        var sc6 = score4of7.GetComponentInChildren<Text>();
+        var score2of3Text = score2of3.GetComponentInChildren<Text>();
+        var score3of5Text = score3of5.GetComponentInChildren<Text>();
+        var score4of7Text = score4of7.GetComponentInChildren<Text>();
 
         if (isMultiplayer)
         {
-            sc1.text = "50 (¢5)";
-            sc2.text = "100 (¢10)";
-            sc3.text = "150 (¢15)";
-            sc4.text = "2/3 (¢5)";
-            sc5.text = "3/5 (¢10)";
-            sc6.text = "4/7 (¢15)";
+            score50Text.text = "50 (¢5)";
+            score100Text.text = "100 (¢10)";
+            score150Text.text = "150 (¢15)";
+            score2of3Text.text = "2/3 (¢5)";
+            score3of5Text.text = "3/5 (¢10)";
+            score4of7Text.text = "4/7 (¢15)";
         }
         else
         {
-            sc1.text = "50";
-            sc2.text = "100";
-            sc3.text = "150";
-            sc4.text = "2/3";
-            sc5.text = "3/5";
-            sc6.text = "4/7";
+            score50Text.text = "50";
+            score100Text.text = "100";
+            score150Text.text = "150";
+            score2of3Text.text = "2/3";
+            score3of5Text.text = "3/5";
+            score4of7Text.text = "4/7";
         }
     }
 
