@@ -362,7 +362,7 @@ public class GameLogic : MonoBehaviour {
 		}
 		tileHeight = prefabTile.GetComponent<BoxCollider> ().size.y;
 		tileWidth = prefabTile.GetComponent<BoxCollider> ().size.x;
-		xTileHolder = -(tileWidth * (float)tilesPerPerson) / 2f * 0.95f;
+		xTileHolder = -(tileWidth * tilesPerPerson) / 2f * 0.95f;
 		plane.SetNormalAndPosition (Vector3.up, new Vector3(0, tileHeight + 4f, 0));
 		string name = AccountController.Instance.UserName;
 		name = ((name == string.Empty || name == "Offline") ? LanguageManager.Instance.GetString ("you") : GetShortName (name, 14));
@@ -967,7 +967,7 @@ public class GameLogic : MonoBehaviour {
 		int row = 0;
 		for (int i = 0; i <= maxValue; i++) {
 			for (int j = i; j <= maxValue; j++) {
-				GameObject myTile = Instantiate (prefabTile) as GameObject;
+				GameObject myTile = Instantiate (prefabTile);
 				Instantiate (prefabSides [i], myTile.transform);
 				GameObject mySideTwo = Instantiate (prefabSides [j], myTile.transform);
 				mySideTwo.transform.rotation = Quaternion.Euler (0, 0, 180);
@@ -1099,8 +1099,8 @@ public class GameLogic : MonoBehaviour {
 		float initialZ = -22.7f;
 		float initialX = 41.6f;
 		if (myTiles.Count >= 12) {
-			frontCamera.transform.rotation = Quaternion.Euler (initialX + ((float)myTiles.Count - 12f) * 1.24f, 0f, 0f);
-			frontCamera.transform.position = new Vector3 (0f, initialY + ((float)myTiles.Count - 12f) * 1.14f, initialZ - ((float)myTiles.Count - 12f) * 0.1f);
+			frontCamera.transform.rotation = Quaternion.Euler (initialX + (myTiles.Count - 12f) * 1.24f, 0f, 0f);
+			frontCamera.transform.position = new Vector3 (0f, initialY + (myTiles.Count - 12f) * 1.14f, initialZ - (myTiles.Count - 12f) * 0.1f);
 		}
 	}
 
@@ -1122,7 +1122,7 @@ public class GameLogic : MonoBehaviour {
 				Ray ray = Camera.main.ScreenPointToRay (Input.mousePosition);
 				if (Physics.Raycast (ray, out hit))
 				{
-					GameObject selection = hit.collider.gameObject.transform.gameObject;
+					GameObject selection = hit.collider.gameObject;
 					if (tiles.Contains(selection)) {
 						if (isSoundOn) {
 							soundSource.PlayOneShot (drawClip);
@@ -1150,7 +1150,7 @@ public class GameLogic : MonoBehaviour {
 								status = GameStatus.PLAYING;
 							}
 						} else {
-							selection.transform.position = new Vector3 (xTileHolder + (float)myTiles.Count * (tileWidth + 0.1f), dropHeight + 0.2f, zTileHolder - 0.4f);
+							selection.transform.position = new Vector3 (xTileHolder + myTiles.Count * (tileWidth + 0.1f), dropHeight + 0.2f, zTileHolder - 0.4f);
 							selection.transform.rotation = Quaternion.Euler (0, 180, 0);
 							myTiles.Add (selection);
 							tiles.Remove (selection);
@@ -1482,8 +1482,8 @@ public class GameLogic : MonoBehaviour {
 		if (frontCamera.enabled) {
 			RaycastHit hit;
 			Ray ray = Camera.main.ScreenPointToRay (Input.mousePosition);
-			if (Physics.Raycast (ray, out hit) && myTiles.Contains(hit.collider.gameObject.transform.gameObject)) {
-				returnValue = hit.collider.gameObject.transform.gameObject;
+			if (Physics.Raycast (ray, out hit) && myTiles.Contains(hit.collider.gameObject)) {
+				returnValue = hit.collider.gameObject;
 			}
 		}
 		return returnValue;
