@@ -1086,10 +1086,10 @@ public class GameLogic : MonoBehaviour {
 			int x = UnityEngine.Random.Range (-1, 2);
 			int y = UnityEngine.Random.Range (-1, 2);
 			GameObject objA = tiles [r];
-			Vector3 aTransform = objA.transform.position;
+			Vector3 aPosition = objA.transform.position;
 			GameObject objB = tiles [i];
 			objA.transform.position = objB.transform.position;
-			objB.transform.position = aTransform;
+			objB.transform.position = aPosition;
 			objB.GetComponent<Rigidbody> ().AddForce (new Vector3 (x, 0, y) * 12, ForceMode.Impulse);
 		}
 	}
@@ -1497,11 +1497,11 @@ public class GameLogic : MonoBehaviour {
 			tiles.Clear ();
 		} else if (!afterDrawing) {
 			int index = 0;
-			float ypos = -32f - ((tileWidth + 0.1f) * tiles.Count);
+			float xpos = -32f - ((tileWidth + 0.1f) * tiles.Count);
 			foreach (GameObject obj in tiles) {
 				obj.GetComponent<Rigidbody> ().isKinematic = true;
 				obj.transform.rotation = Quaternion.Euler (30, 0, 0);
-				obj.transform.position = new Vector3 (ypos + ((obj.GetComponent<BoxCollider>().size.x + 0.1f) * index), 5.5f, zTileHolder + 3f);
+				obj.transform.position = new Vector3 (xpos + ((obj.GetComponent<BoxCollider>().size.x + 0.1f) * index), 5.5f, zTileHolder + 3f);
 				index++;
 			}
 		}
@@ -1891,9 +1891,9 @@ public class GameLogic : MonoBehaviour {
 		return counter;
 	}
 
-	GameObject FindTileInList (List<GameObject> tlist, int val1, int val2) {
+	GameObject FindTileInList (List<GameObject> tileList, int val1, int val2) {
 		GameObject found = null;
-		foreach(GameObject t in opponentTiles) {
+		foreach(GameObject t in tileList) {
 			TileBehaviour tile = t.GetComponent<TileBehaviour> ();
 			if ((tile.SideValue1 == val1 && tile.SideValue2 == val2) || ( tile.SideValue1 == val2 && tile.SideValue2 == val1)) {
 				found = t;
