@@ -394,14 +394,13 @@ public class GameLogic : MonoBehaviour {
 		if (centerTile == null) {
 			centerTile = GetDoubleWithHigherSet (opponentTiles, ref higherDouble) ?? GetTileWithHigherSet (opponentTiles);
 			{
-				GameObject gameObj = centerTile;
-				TileBehaviour tile = gameObj.GetComponent<TileBehaviour> ();
-				gameObj.transform.position = new Vector3 (gameObj.transform.position.x, tileHeight + tableHeight, gameObj.transform.position.z);
-				gameObj.transform.rotation = Quaternion.Euler (0, 0, 0);
-				gameObj.GetComponent<Rigidbody> ().isKinematic = true;
-				gameObj.GetComponent<Collider> ().enabled = false;
-				tableTiles.Add (gameObj);
-				opponentTiles.Remove (gameObj);
+				TileBehaviour tile = centerTile.GetComponent<TileBehaviour> ();
+				centerTile.transform.position = new Vector3 (centerTile.transform.position.x, tileHeight + tableHeight, centerTile.transform.position.z);
+				centerTile.transform.rotation = Quaternion.Euler (0, 0, 0);
+				centerTile.GetComponent<Rigidbody> ().isKinematic = true;
+				centerTile.GetComponent<Collider> ().enabled = false;
+				tableTiles.Add (centerTile);
+				opponentTiles.Remove (centerTile);
 				Vector3 tileTargetPositionnew = new Vector3 (0, tileHeight + tableHeight, 0);
 				Vector3 tileTargetRotationnew = new Vector3 (-90, 0, 0);
 			
@@ -411,7 +410,7 @@ public class GameLogic : MonoBehaviour {
 				valueLast = tile.SideValue2;
 				tileTargetPosition = tileTargetPositionnew;
 				tileTargetRotation = tileTargetRotationnew;
-				movingTile = gameObj;
+				movingTile = centerTile;
 				played = true;
 			}
 		} else {
@@ -569,8 +568,7 @@ public class GameLogic : MonoBehaviour {
 	}
 
 	string GetShortName(string name, int maxSize) {
-		string shortname = name.Length > maxSize ? name.Substring (0, maxSize - 1) + "..." : name;
-		return shortname;
+		return name.Length > maxSize ? name.Substring (0, maxSize - 1) + "..." : name;
 	}
 
 	void ChallengeStartedCallback (string challengeInstanceId, string nextPlayer)
@@ -1809,14 +1807,13 @@ public class GameLogic : MonoBehaviour {
 		if (centerTile == null) {
 			centerTile = GetDoubleWithHigherSet (opponentTiles, ref higherDouble) ?? GetTileWithHigherSet (opponentTiles);
 			{
-				GameObject gameObj = centerTile;
-				TileBehaviour tile = gameObj.GetComponent<TileBehaviour> ();
-				gameObj.transform.position = new Vector3 (gameObj.transform.position.x, tileHeight + tableHeight, gameObj.transform.position.z);
-				gameObj.transform.rotation = Quaternion.Euler (0, 0, 0);
-				gameObj.GetComponent<Rigidbody> ().isKinematic = true;
-				gameObj.GetComponent<Collider> ().enabled = false;
-				tableTiles.Add (gameObj);
-				opponentTiles.Remove (gameObj);
+				TileBehaviour tile = centerTile.GetComponent<TileBehaviour> ();
+				centerTile.transform.position = new Vector3 (centerTile.transform.position.x, tileHeight + tableHeight, centerTile.transform.position.z);
+				centerTile.transform.rotation = Quaternion.Euler (0, 0, 0);
+				centerTile.GetComponent<Rigidbody> ().isKinematic = true;
+				centerTile.GetComponent<Collider> ().enabled = false;
+				tableTiles.Add (centerTile);
+				opponentTiles.Remove (centerTile);
 				Vector3 tileTargetPositionnew = new Vector3 (0, tileHeight + tableHeight, 0);
 				Vector3 tileTargetRotationnew = new Vector3 (-90, 0, 0);
 				bool isDouble = tile.SideValue1 == tile.SideValue2;
@@ -1825,7 +1822,7 @@ public class GameLogic : MonoBehaviour {
 				valueLast = tile.SideValue2;
 				tileTargetPosition = tileTargetPositionnew;
 				tileTargetRotation = tileTargetRotationnew;
-				movingTile = gameObj;
+				movingTile = centerTile;
 				ShowMessage ("cpu playing", tile.SideValue1 > tile.SideValue2 ? tile.SideValue2 + "-" + tile.SideValue1 : tile.SideValue1 + "-" + tile.SideValue2);
 				played = true;
 			}
@@ -1956,14 +1953,13 @@ public class GameLogic : MonoBehaviour {
 		if (centerTile == null) {
 			centerTile = GetHigherDouble (opponentTiles, ref higherDouble) ?? opponentTiles [0];
 			{
-				GameObject gameObj = centerTile;
-				TileBehaviour tile = gameObj.GetComponent<TileBehaviour> ();
-				gameObj.transform.position = new Vector3 (gameObj.transform.position.x, tileHeight + tableHeight, gameObj.transform.position.z);
-				gameObj.transform.rotation = Quaternion.Euler (0, 0, 0);
-				gameObj.GetComponent<Rigidbody> ().isKinematic = true;
-				gameObj.GetComponent<Collider> ().enabled = false;
-				tableTiles.Add (gameObj);
-				opponentTiles.Remove (gameObj);
+				TileBehaviour tile = centerTile.GetComponent<TileBehaviour> ();
+				centerTile.transform.position = new Vector3 (centerTile.transform.position.x, tileHeight + tableHeight, centerTile.transform.position.z);
+				centerTile.transform.rotation = Quaternion.Euler (0, 0, 0);
+				centerTile.GetComponent<Rigidbody> ().isKinematic = true;
+				centerTile.GetComponent<Collider> ().enabled = false;
+				tableTiles.Add (centerTile);
+				opponentTiles.Remove (centerTile);
 				Vector3 tileTargetPositionnew = new Vector3 (0, tileHeight + tableHeight, 0);
 				Vector3 tileTargetRotationnew = new Vector3 (-90, 0, 0);
 				bool isDouble = tile.SideValue1 == tile.SideValue2;
@@ -1972,7 +1968,7 @@ public class GameLogic : MonoBehaviour {
 				valueLast = tile.SideValue2;
 				tileTargetPosition = tileTargetPositionnew;
 				tileTargetRotation = tileTargetRotationnew;
-				movingTile = gameObj;
+				movingTile = centerTile;
 				ShowMessage ("cpu playing", tile.SideValue1 > tile.SideValue2 ? tile.SideValue2 + "-" + tile.SideValue1 : tile.SideValue1 + "-" + tile.SideValue2);
 				played = true;
 			}
